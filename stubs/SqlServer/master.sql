@@ -1,0 +1,1 @@
+-- Baza master a inlocuitorului: fara tabele. GetServer doar se conecteaza la ea.

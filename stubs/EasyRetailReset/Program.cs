@@ -1,8 +1,9 @@
 // Inlocuitor pentru EasyRetailReset.exe, pe care EasyRetailApp.OpenApp il porneste dupa o legatura pierduta
 // cu baza de date: porneste din nou DraroLio.exe din folderul sau si se termina.
-using System;
+// OpenApp il porneste cu o cale Windows ("folder\EasyRetailReset.exe"), asa ca '\' se citeste ca separator.
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 
 namespace EasyRetailReset
 {
@@ -10,7 +11,8 @@ namespace EasyRetailReset
     {
         private static void Main()
         {
-            Process.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DraroLio.exe"));
+            string folder = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location.Replace('\\', Path.DirectorySeparatorChar));
+            Process.Start(Path.Combine(folder, "DraroLio.exe"));
         }
     }
 }

@@ -26,7 +26,6 @@ internal sealed class Sesiune(TcpClient client, string date)
                     case 0x10: Login(mesaj); break;
                     case 0x01: Executa(Encoding.Unicode.GetString(mesaj, Antete(mesaj), mesaj.Length - Antete(mesaj)), [], false); break;
                     case 0x03: Rpc(mesaj); break;
-                    case 0x06: Trimite(w => Done(w, 0xFD, 0x20, 0)); break;
                 }
             }
         }

@@ -18,7 +18,7 @@ internal sealed class Sesiune(TcpClient client, string date)
     {
         try
         {
-            while (CitesteMesaj() is var (tip, mesaj) && tip >= 0)
+            while (CitesteMesaj() is var (tip, mesaj))
             {
                 switch (tip)
                 {
@@ -43,49 +43,32 @@ internal sealed class Sesiune(TcpClient client, string date)
     {
         var mesaj = new MemoryStream();
         var antet = new byte[8];
-        int tip;
         do
         {
-            if (!Citeste(antet))
-                return (-1, []);
-            tip = antet[0];
+            flux.ReadExactly(antet);
             var continut = new byte[(antet[2] << 8 | antet[3]) - 8];
-            if (!Citeste(continut))
-                return (-1, []);
+            flux.ReadExactly(continut);
             mesaj.Write(continut);
         } while ((antet[1] & 0x01) == 0);
-        return (tip, mesaj.ToArray());
+        return (antet[0], mesaj.ToArray());
     }
 
-    private bool Citeste(byte[] buffer)
-    {
-        int citit = 0;
-        while (citit < buffer.Length)
-        {
-            int n = flux.Read(buffer, citit, buffer.Length - citit);
-            if (n == 0)
-                return false;
-            citit += n;
-        }
-        return true;
-    }
-
-    private void Trimite(Action<BinaryWriter> scrie, byte tip = 0x04)
+    private void Trimite(Action<BinaryWriter> scrie)
     {
         var ms = new MemoryStream();
         scrie(new BinaryWriter(ms, Encoding.Unicode));
-        byte[] date = ms.ToArray();
+        byte[] octeti = ms.ToArray();
         int pas = marimePachet - 8, id = 1;
-        for (int pos = 0; pos == 0 || pos < date.Length; pos += pas)
+        for (int pos = 0; pos == 0 || pos < octeti.Length; pos += pas)
         {
-            int n = Math.Min(pas, date.Length - pos);
+            int n = Math.Min(pas, octeti.Length - pos);
             var pachet = new byte[n + 8];
-            pachet[0] = tip;
-            pachet[1] = (byte)(pos + n >= date.Length ? 0x01 : 0x00);
+            pachet[0] = 0x04;
+            pachet[1] = (byte)(pos + n >= octeti.Length ? 0x01 : 0x00);
             pachet[2] = (byte)((n + 8) >> 8);
             pachet[3] = (byte)(n + 8);
             pachet[6] = (byte)id++;
-            Array.Copy(date, pos, pachet, 8, n);
+            Array.Copy(octeti, pos, pachet, 8, n);
             flux.Write(pachet);
         }
     }

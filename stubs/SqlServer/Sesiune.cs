@@ -102,11 +102,7 @@ internal sealed class Sesiune(TcpClient client, string date)
         string fisier = Path.Combine(date, nume + ".db");
         if (!File.Exists(fisier))
         {
-            Trimite(w =>
-            {
-                Eroare(w, 4060, 11, $"Cannot open database \"{nume}\" requested by the login. The login failed.");
-                Done(w, 0xFD, 0x02, 0);
-            });
+            TrimiteEroare(4060, 11, $"Cannot open database \"{nume}\" requested by the login. The login failed.", 0xFD);
             return;
         }
         baza = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = fisier, Pooling = false }.ToString());
@@ -149,12 +145,12 @@ internal sealed class Sesiune(TcpClient client, string date)
         }
         catch (NotSupportedException e)
         {
-            Trimite(w => { Eroare(w, 8009, 16, e.Message); Done(w, 0xFE, 0x02, 0); });
+            TrimiteEroare(8009, 16, e.Message, 0xFE);
             return;
         }
         if (!executeSql || parametri.Count == 0)
         {
-            Trimite(w => { Eroare(w, 2812, 16, "Inlocuitorul stie doar procedura sp_executesql."); Done(w, 0xFE, 0x02, 0); });
+            TrimiteEroare(2812, 16, "Inlocuitorul stie doar procedura sp_executesql.", 0xFE);
             return;
         }
         // primul parametru este instructiunea, al doilea declaratia parametrilor, apoi valorile lor
@@ -216,7 +212,8 @@ internal sealed class Sesiune(TcpClient client, string date)
 
     private void Executa(string sql, List<(string Nume, object Valoare)> parametri, bool rpc)
     {
-        byte done = rpc ? (byte)0xFF : (byte)0xFD;
+        // un rezultat se incheie cu DONEINPROC intr-un RPC, cu DONE intr-un lot; cererea cu DONEPROC, respectiv DONE
+        byte doneSet = rpc ? (byte)0xFF : (byte)0xFD, doneFinal = rpc ? (byte)0xFE : (byte)0xFD;
         var seturi = new List<(string[] Coloane, List<object[]> Randuri)>();
         int modificate;
         try
@@ -243,7 +240,7 @@ internal sealed class Sesiune(TcpClient client, string date)
         }
         catch (SqliteException e)
         {
-            Trimite(w => { Eroare(w, 50000 + e.SqliteErrorCode, 16, e.Message); Done(w, rpc ? (byte)0xFE : (byte)0xFD, 0x02, 0); });
+            TrimiteEroare(50000 + e.SqliteErrorCode, 16, e.Message, doneFinal);
             return;
         }
         Trimite(w =>
@@ -251,14 +248,14 @@ internal sealed class Sesiune(TcpClient client, string date)
             foreach (var (coloane, randuri) in seturi)
             {
                 Rezultat(w, coloane, randuri);
-                Done(w, done, 0x11, randuri.Count);
+                Done(w, doneSet, 0x11, randuri.Count);
             }
             if (rpc)
             {
                 w.Write((byte)0x79);
                 w.Write(0);
             }
-            Done(w, rpc ? (byte)0xFE : (byte)0xFD, (ushort)(seturi.Count == 0 ? 0x10 : 0x00), Math.Max(modificate, 0));
+            Done(w, doneFinal, (ushort)(seturi.Count == 0 ? 0x10 : 0x00), Math.Max(modificate, 0));
         });
     }
 
@@ -344,19 +341,24 @@ internal sealed class Sesiune(TcpClient client, string date)
         w.Write(vechi);
     }
 
-    private static void Eroare(BinaryWriter w, int numar, byte clasa, string mesaj)
+    // Un token ERROR si DONE cu bitul de eroare: clientul arunca SqlException cu mesajul.
+    private void TrimiteEroare(int numar, byte clasa, string mesaj, byte done)
     {
         byte[] text = Encoding.Unicode.GetBytes(mesaj), server = BVarChar("SqlServer");
-        w.Write((byte)0xAA);
-        w.Write((ushort)(4 + 1 + 1 + 2 + text.Length + server.Length + 1 + 4));
-        w.Write(numar);
-        w.Write((byte)1);
-        w.Write(clasa);
-        w.Write((ushort)mesaj.Length);
-        w.Write(text);
-        w.Write(server);
-        w.Write((byte)0);
-        w.Write(1);
+        Trimite(w =>
+        {
+            w.Write((byte)0xAA);
+            w.Write((ushort)(4 + 1 + 1 + 2 + text.Length + server.Length + 1 + 4));
+            w.Write(numar);
+            w.Write((byte)1);
+            w.Write(clasa);
+            w.Write((ushort)mesaj.Length);
+            w.Write(text);
+            w.Write(server);
+            w.Write((byte)0);
+            w.Write(1);
+            Done(w, done, 0x02, 0);
+        });
     }
 
     private static void Done(BinaryWriter w, byte token, ushort stare, long randuri)

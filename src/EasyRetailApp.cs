@@ -704,6 +704,8 @@ namespace DraroLio
             catch (Exception ex)
             {
                 InvokeShowMsg(string.Empty, $"{ex}");
+                File.Delete(file);
+                throw;
             }
         }
 

@@ -8,6 +8,7 @@ public class ActualizareTeste
 {
     // Un rand DraroLio cu o versiune mai mare in app_versions: programul se inlocuieste cu fisierul din baza,
     // il porneste si iese; noul program sterge DraroLio.exe.old si ajunge la logare.
+    // Un fisier din baza care nu se poate dezarhiva: mesajul de eroare, iar DraroLio.exe ramane cel vechi.
     [Fact]
     public void SeActualizeazaDinBazaDeDate()
     {
@@ -23,14 +24,22 @@ public class ActualizareTeste
             deflate.Write(File.ReadAllBytes(Path.Combine(nou, "bin", "DraroLio", "debug", "DraroLio.exe")));
         instalare.PornesteServer();
         instalare.Ini($"127.0.0.1,{instalare.Port}");
+        string exe = Path.Combine(instalare.Folder, "DraroLio.exe");
+        byte[] vechi = File.ReadAllBytes(exe);
         instalare.Sql("INSERT INTO app_versions (application_name, versiune, file_buffer, extensie, culture, fileversion) VALUES (@nume, @versiune, @fisier, @extensie, @cultura, @versiune)",
-            ("@nume", "DraroLio"), ("@versiune", "9.0.0.0"), ("@fisier", comprimat.ToArray()), ("@extensie", "exe"), ("@cultura", ""));
+            ("@nume", "DraroLio"), ("@versiune", "9.0.0.0"), ("@fisier", new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }), ("@extensie", "exe"), ("@cultura", ""));
 
+        instalare.Porneste();
+        Assert.NotNull(instalare.Fereastra("^Error$"));
+        Assert.Equal(vechi, File.ReadAllBytes(exe));
+        instalare.OpresteProgramele();
+
+        instalare.Sql("UPDATE app_versions SET file_buffer = @fisier WHERE application_name = @nume", ("@fisier", comprimat.ToArray()), ("@nume", "DraroLio"));
         var program = instalare.Porneste();
 
         Assert.NotNull(instalare.Fereastra("^Logare DraroLio$"));
         Assert.True(program.HasExited);
-        Assert.Equal(new Version(9, 0, 0, 0), AssemblyName.GetAssemblyName(Path.Combine(instalare.Folder, "DraroLio.exe")).Version);
+        Assert.Equal(new Version(9, 0, 0, 0), AssemblyName.GetAssemblyName(exe).Version);
         Assert.False(File.Exists(Path.Combine(instalare.Folder, "DraroLio.exe.old")));
     }
 

@@ -116,7 +116,7 @@ namespace DraroLio
                 builder.TrustServerCertificate = true;
 
                 string[] servere = GetIniStrings(Application.StartupPath + "\\ApplicationConfig.ini", "Servere SQL");
-                servere = servere.Where(x => x.StartsWith("SERVER")).Select(x => x.Split(';')[0]).Select(x => x.ToUpper().Replace("SERVER", string.Empty).Replace("=", string.Empty).Replace("#", string.Empty)).ToArray();
+                servere = servere.Where(x => x.StartsWith("SERVER")).Select(x => x.Split(';')[0]).Select(x => x.Substring("SERVER".Length).ToUpper().Replace("=", string.Empty).Replace("#", string.Empty)).ToArray();
                 string _server;
 
                 bool conectat = false;

@@ -212,9 +212,9 @@ namespace DraroLio
                 format.MonthNames = new string[] { "Ianuarie", "Februarie", "Martie", "Aprilie", "Mai", "Iunie", "Iulie", "August", "Septembrie", "Octombrie", "Noembrie", "Decembrie", "" };
                 format.FirstDayOfWeek = DayOfWeek.Monday;
                 culture.DateTimeFormat = format;
-                culture.NumberFormat.NumberDecimalSeparator = "/";
+                culture.NumberFormat.NumberDecimalSeparator = ",";
                 culture.NumberFormat.NumberGroupSeparator = ".";
-                culture.NumberFormat.CurrencyDecimalSeparator = "/";
+                culture.NumberFormat.CurrencyDecimalSeparator = ",";
                 culture.NumberFormat.CurrencyGroupSeparator = ".";
                 Thread.CurrentThread.CurrentCulture = culture;
                 Thread.CurrentThread.CurrentUICulture = culture;

@@ -216,9 +216,9 @@ namespace DraroLio
                     FirstDayOfWeek = DayOfWeek.Monday
                 };
                 cul.DateTimeFormat = dtfi;
-                cul.NumberFormat.NumberDecimalSeparator = "/";
+                cul.NumberFormat.NumberDecimalSeparator = ",";
                 cul.NumberFormat.NumberGroupSeparator = ".";
-                cul.NumberFormat.CurrencyDecimalSeparator = "/";
+                cul.NumberFormat.CurrencyDecimalSeparator = ",";
                 cul.NumberFormat.CurrencyGroupSeparator = ".";
                 Thread.CurrentThread.CurrentCulture = cul;
                 Thread.CurrentThread.CurrentUICulture = cul;

@@ -2,7 +2,7 @@ namespace DraroLio.Teste;
 
 public class InterfataTeste
 {
-    // Codul A deschide fereastra principala DraroLio.WindowA, in cultura pusa de program (dd/MM/yyyy).
+    // Codul A deschide fereastra principala DraroLio.WindowA, in cultura pusa de program (dd/MM/yyyy, 1.234,50).
     // Codul M cere un modul care nu exista; Cancel termina programul fara fereastra principala.
     [Fact]
     public void CodulInterfeteiAlegeFereastraPrincipala()
@@ -13,7 +13,7 @@ public class InterfataTeste
 
         instalare.Porneste();
         instalare.Tasteaza(instalare.Fereastra("^Logare DraroLio$")!, "A", "Return");
-        Assert.NotNull(instalare.Fereastra("^DraroLio - Interfata A - " + DateTime.Today.ToString("dd/MM/yyyy") + "$"));
+        Assert.NotNull(instalare.Fereastra("^DraroLio - Interfata A - " + DateTime.Today.ToString("dd/MM/yyyy") + @" - 1\.234,50$"));
         instalare.OpresteProgramele();
 
         instalare.Porneste();

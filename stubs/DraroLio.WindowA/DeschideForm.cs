@@ -1,5 +1,5 @@
 // Inlocuitor pentru modulul ferestrei principale DraroLio.WindowA, pe care EasyRetailApp.Start il ruleaza.
-// O fereastra simpla; titlul arata data de azi in cultura pusa de program.
+// O fereastra simpla; titlul arata data de azi si o suma in cultura pusa de program.
 using System;
 using System.Windows.Forms;
 
@@ -9,7 +9,7 @@ namespace DraroLio.WindowA
     {
         public DeschideForm()
         {
-            Text = "DraroLio - Interfata A - " + DateTime.Today.ToShortDateString();
+            Text = "DraroLio - Interfata A - " + DateTime.Today.ToShortDateString() + " - " + 1234.5m.ToString("N2");
         }
     }
 }

@@ -128,7 +128,7 @@ namespace DraroLio
                 string[] dataSources = GetIniStrings(Application.StartupPath + "\\EasyRetail.ini", "EasyRetail");
                 dataSources = dataSources.Where(x => x.StartsWith("DATASOURCE: ", StringComparison.OrdinalIgnoreCase))
                              .Select(x => x.Split(';')[0])
-                             .Select(x => x.ToUpper().Replace("DATASOURCE: ", string.Empty).Replace("Umple1«", string.Empty).Replace("Umple2«", string.Empty))
+                             .Select(x => x.Replace("Umple1«", string.Empty).Replace("Umple2«", string.Empty).ToUpper().Replace("DATASOURCE: ", string.Empty))
                              .ToArray();
 
                 if (dataSources.Count() == 1)
@@ -185,7 +185,7 @@ namespace DraroLio
                 mutex = new Mutex(true, mutexId, out bool createdNew);
                 if (!createdNew)
                 {
-                    Process[] proc = Process.GetProcessesByName("EasyRetail");
+                    Process[] proc = Process.GetProcessesByName("EasyRetail").Where(p => p.Id != Process.GetCurrentProcess().Id).ToArray();
                     if (proc.Length > 0)
                     {
                         IntPtr hWnd = proc[0].MainWindowHandle;
@@ -682,7 +682,7 @@ namespace DraroLio
 
             try
             {
-                System.IO.File.AppendAllText(caleLog + "\\" + DateTime.Now.ToString("dd/MM/yyyy") + ".log", DateTime.Now.ToString("dddd, d MMMM, yyyy") + Environment.NewLine + titlu + Environment.NewLine + mesaj + Environment.NewLine);
+                System.IO.File.AppendAllText(caleLog + "\\" + DateTime.Now.ToString("dd/MM/yyyy").Replace('/', '-') + ".log", DateTime.Now.ToString("dddd, d MMMM, yyyy") + Environment.NewLine + titlu + Environment.NewLine + mesaj + Environment.NewLine);
             }
             catch { }
         }

@@ -184,7 +184,7 @@ namespace DraroLio
                     mutex = new Mutex(true, "DraroLio" + application, out bool createdNew);
                     if (!createdNew)
                     {
-                        Process[] processes = Process.GetProcessesByName("DraroLio");
+                        Process[] processes = Process.GetProcessesByName("DraroLio").Where(p => p.Id != Process.GetCurrentProcess().Id).ToArray();
                         if (processes.Length > 0)
                         {
                             IntPtr hWnd = processes[0].MainWindowHandle;
@@ -427,7 +427,7 @@ namespace DraroLio
                     DecompressFile(reader_file, path);
                     using var proc = new Process();
                     proc.StartInfo.FileName = path;
-                    proc.StartInfo.Arguments = $"{Environment.GetCommandLineArgs()}";
+                    proc.StartInfo.Arguments = string.Join(" ", Environment.GetCommandLineArgs().Skip(1));
                     proc.StartInfo.WorkingDirectory = AppContext.BaseDirectory;
                     proc.StartInfo.UseShellExecute = true;
                     proc.Start();
@@ -491,7 +491,7 @@ namespace DraroLio
                     DecompressFile(reader_file, path);
                     using var proc = new Process();
                     proc.StartInfo.FileName = path;
-                    proc.StartInfo.Arguments = $"{Environment.GetCommandLineArgs()}";
+                    proc.StartInfo.Arguments = string.Join(" ", Environment.GetCommandLineArgs().Skip(1));
                     proc.StartInfo.UseShellExecute = false;
                     proc.StartInfo.RedirectStandardInput = true;
                     proc.Start();
@@ -574,8 +574,8 @@ namespace DraroLio
                     {
                         atr.Item1 = reader.GetString(0).Trim();
                         atr.Item2 = reader.GetString(1).Trim();
-                        atr.Item3 = reader.GetString(2).Trim().ToLower();
-                        atr.Item4 = reader.GetString(3);
+                        atr.Item3 = reader.IsDBNull(2) ? string.Empty : reader.GetString(2).Trim().ToLower();
+                        atr.Item4 = reader.IsDBNull(3) ? string.Empty : reader.GetString(3);
                     }
                 }
             }

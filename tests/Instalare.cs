@@ -29,7 +29,7 @@ internal sealed class Instalare : IDisposable
     public Instalare()
     {
         Copiaza(Path.Combine(Depozit, "src", "bin", Configuratie, "net48"), Folder);
-        xvfb = Proces("Xvfb", "-displayfd 1 -nolisten tcp -screen 0 1024x768x24");
+        xvfb = Proces("Xvfb", "-displayfd 1 -nolisten tcp -noreset -screen 0 1024x768x24");
         display = ":" + xvfb.StandardOutput.ReadLine();
     }
 

@@ -543,7 +543,7 @@ namespace DraroLio
                     if (db.Version != string.Empty)
                     {
                         var dc = GetDiscFileInfo(file);
-                        if (db.Version != dc.Version || db.Culture != dc.Culture || db.PublicKeyToken != dc.PublicKeyToken || db.AssemblyVersion != dc.AssemblyVersion)
+                        if (db.Version != dc.Version || db.Culture != dc.Culture || db.PublicKeyToken != dc.PublicKeyToken || db.FileVersion != dc.FileVersion)
                             DownloadFile(assemblyName, file);
                     }
                 }
@@ -554,9 +554,9 @@ namespace DraroLio
             return null;
         }
 
-        private static (string Version, string Culture, string PublicKeyToken, string AssemblyVersion) GetDatabaseFileInfo(string name)
+        private static (string Version, string Culture, string PublicKeyToken, string FileVersion) GetDatabaseFileInfo(string name)
         {
-            var atr = (string.Empty, string.Empty, string.Empty, string.Empty);
+            var atr = (Version: string.Empty, Culture: string.Empty, PublicKeyToken: string.Empty, FileVersion: string.Empty);
             if (conex_pierduta)
                 return atr;
             try
@@ -572,10 +572,10 @@ namespace DraroLio
                 {
                     if (reader.HasRows && reader.Read())
                     {
-                        atr.Item1 = reader.GetString(0).Trim();
-                        atr.Item2 = reader.GetString(1).Trim();
-                        atr.Item3 = reader.IsDBNull(2) ? string.Empty : reader.GetString(2).Trim().ToLower();
-                        atr.Item4 = reader.IsDBNull(3) ? string.Empty : reader.GetString(3);
+                        atr.Version = reader.GetString(0).Trim();
+                        atr.Culture = reader.GetString(1).Trim();
+                        atr.PublicKeyToken = reader.IsDBNull(2) ? string.Empty : reader.GetString(2).Trim().ToLower();
+                        atr.FileVersion = reader.IsDBNull(3) ? string.Empty : reader.GetString(3);
                     }
                 }
             }
@@ -635,19 +635,19 @@ namespace DraroLio
         }
 
 
-        private static (string Version, string Culture, string PublicKeyToken, string AssemblyVersion) GetDiscFileInfo(string file)
+        private static (string Version, string Culture, string PublicKeyToken, string FileVersion) GetDiscFileInfo(string file)
         {
-            (string, string, string, string) atr = (string.Empty, string.Empty, string.Empty, string.Empty);
+            var atr = (Version: string.Empty, Culture: string.Empty, PublicKeyToken: string.Empty, FileVersion: string.Empty);
             if (!File.Exists(file))
-                return (atr);
+                return atr;
             try
             {
                 var asmName = AssemblyName.GetAssemblyName(file);
-                atr.Item1 = asmName.Version.ToString();
+                atr.Version = asmName.Version.ToString();
                 if (!string.IsNullOrWhiteSpace(asmName.CultureName))
-                    atr.Item2 = asmName.CultureInfo.TwoLetterISOLanguageName;
-                atr.Item3 = BitConverter.ToString(asmName.GetPublicKeyToken()).Replace("-", string.Empty).ToLower();
-                atr.Item4 = FileVersionInfo.GetVersionInfo(file).FileVersion.Replace("#", string.Empty).Replace(',', '.');
+                    atr.Culture = asmName.CultureInfo.TwoLetterISOLanguageName;
+                atr.PublicKeyToken = BitConverter.ToString(asmName.GetPublicKeyToken()).Replace("-", string.Empty).ToLower();
+                atr.FileVersion = FileVersionInfo.GetVersionInfo(file).FileVersion.Replace("#", string.Empty).Replace(',', '.');
             }
             catch
             {

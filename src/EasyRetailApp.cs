@@ -117,32 +117,32 @@ namespace DraroLio
 
                 string[] servere = GetIniStrings(Application.StartupPath + "\\ApplicationConfig.ini", "Servere SQL");
                 servere = servere.Where(x => x.StartsWith("SERVER")).Select(x => x.Split(';')[0]).Select(x => x.Substring("SERVER".Length).ToUpper().Replace("=", string.Empty).Replace("#", string.Empty)).ToArray();
-                string _server;
+                string candidat;
 
                 bool conectat = false;
-                _server = string.Empty;
+                candidat = string.Empty;
 
                 if (servere.Count() == 1)
                 {
-                    _server = servere[0].ToLower().Trim();
-                    if (_server == "local" || _server == "(local)" )
-                        _server = "localhost";
-                    server = _server;
-                    return _server;
+                    candidat = servere[0].ToLower().Trim();
+                    if (candidat == "local" || candidat == "(local)" )
+                        candidat = "localhost";
+                    server = candidat;
+                    return candidat;
                 }
 
                 foreach (string item in servere)
                 {
-                    _server = item.ToLower().Trim();
-                    if (_server == "local" || _server == "(local)")
-                        _server = "localhost";
-                    builder.DataSource = _server;
+                    candidat = item.ToLower().Trim();
+                    if (candidat == "local" || candidat == "(local)")
+                        candidat = "localhost";
+                    builder.DataSource = candidat;
                     builder.ConnectTimeout = 3;
                     using var connection = new SqlConnection(builder.ToString());
                     try
                     {
                         connection.Open();
-                        server = _server;
+                        server = candidat;
                         conectat = true;
                         break;
                     }

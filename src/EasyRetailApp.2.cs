@@ -583,8 +583,6 @@ namespace DraroLio
             var startupPath = Application.StartupPath;
             if (System.IO.File.Exists(ADDBS(startupPath) + "AplicatieEasyRetail.exe"))
             {
-                var aMyProcess = new Process();
-                aMyProcess.StartInfo.UseShellExecute = true;
                 Process.Start(ADDBS(startupPath) + "AplicatieEasyRetail.exe");
             }
         }

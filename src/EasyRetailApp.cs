@@ -620,8 +620,6 @@ namespace DraroLio
             string caleExe = Application.StartupPath;
             if (File.Exists(ADDBS(caleExe) + "EasyRetailReset.exe"))
             {
-                Process proc = new Process();
-                proc.StartInfo.UseShellExecute = true;
                 Process.Start(ADDBS(caleExe) + "EasyRetailReset.exe");
             }
         }

@@ -179,20 +179,17 @@ namespace DraroLio
 
                 string application = ss.ToString().Trim();
 
-                if ("DraroLio" == "DraroLio")
+                mutex = new Mutex(true, "DraroLio" + application, out bool createdNew);
+                if (!createdNew)
                 {
-                    mutex = new Mutex(true, "DraroLio" + application, out bool createdNew);
-                    if (!createdNew)
+                    Process[] processes = Process.GetProcessesByName("DraroLio").Where(p => p.Id != Process.GetCurrentProcess().Id).ToArray();
+                    if (processes.Length > 0)
                     {
-                        Process[] processes = Process.GetProcessesByName("DraroLio").Where(p => p.Id != Process.GetCurrentProcess().Id).ToArray();
-                        if (processes.Length > 0)
-                        {
-                            IntPtr hWnd = processes[0].MainWindowHandle;
-                            _ = ShowWindowAsync(new HandleRef(null, hWnd), 9);
-                            _ = SwitchToThisWindow(hWnd, true);
-                        }
-                        return;
+                        IntPtr hWnd = processes[0].MainWindowHandle;
+                        _ = ShowWindowAsync(new HandleRef(null, hWnd), 9);
+                        _ = SwitchToThisWindow(hWnd, true);
                     }
+                    return;
                 }
 
                 // Schimb cultura interfetei

@@ -734,19 +734,19 @@ namespace DraroLio
             frm.HandleCreated += (s, e) => waitForm.Dispose();
 
             Type t = frm.GetType();
-            var InvokeLogin = t.GetMethod("Login", [typeof(object), typeof(string)]);
-            if (InvokeLogin != null)
+            var loginCuServer = t.GetMethod("Login", [typeof(object), typeof(string)]);
+            if (loginCuServer != null)
             {
                 object[] param = [frm, _server];
-                cod_interfata = (string)InvokeLogin.Invoke(frm, param);
+                cod_interfata = (string)loginCuServer.Invoke(frm, param);
                 return cod_interfata != string.Empty;
             }
 
-            var Invoke = t.GetMethod("Login", [typeof(object)]);
-            if (Invoke != null)
+            var loginFaraServer = t.GetMethod("Login", [typeof(object)]);
+            if (loginFaraServer != null)
             {
                 object[] param = [frm];
-                cod_interfata = (string)Invoke.Invoke(frm, param);
+                cod_interfata = (string)loginFaraServer.Invoke(frm, param);
                 return cod_interfata != string.Empty;
             }
 

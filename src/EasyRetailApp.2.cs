@@ -56,7 +56,7 @@ namespace DraroLio
         static void CreateConnection()
         {
             if (!File.Exists(Path.Combine(System.Windows.Forms.Application.StartupPath, "Settings.ini")))
-                throw new System.Exception("Nu s-a gasit fisierul de configurare aplicatiei(Settings.ini)!"); ;
+                throw new System.Exception("Nu s-a gasit fisierul de configurare aplicatiei(Settings.ini)!");
 
             _server = GetServer();
 
@@ -93,19 +93,7 @@ namespace DraroLio
 
 
         [DllImport("kernel32", CharSet = CharSet.Unicode)]
-        private static extern int GetPrivateProfileString(
-        string
-        section,
-        string
-        key,
-        string
-        defVal,
-        StringBuilder
-        retVal,
-            int
-        size,
-        string
-            filePath);
+        private static extern int GetPrivateProfileString(string section, string key, string defVal, StringBuilder retVal, int size, string filePath);
 
         [DllImport("kernel32.dll")]
         static extern bool WritePrivateProfileString(string lpAppName, string lpKeyName, string lpString, string lpFileName);
@@ -408,7 +396,7 @@ namespace DraroLio
                     Process.GetCurrentProcess().Kill();
                 }
             }
-            catch (UnauthorizedAccessException ex)
+            catch (UnauthorizedAccessException)
             {
             }
             catch (Exception ex)
@@ -473,7 +461,7 @@ namespace DraroLio
                     Environment.Exit(0);
                 }
             }
-            catch (UnauthorizedAccessException ex)
+            catch (UnauthorizedAccessException)
             {
             }
             catch (Exception ex)
